@@ -1,0 +1,11 @@
+ 
+
+namespace EEGlibrary {
+    /// <summary>
+    /// Shared enums for sample kinds, headset events, input device sources and expression tokens.
+    /// </summary>
+    public enum SampleType { DERIVED, POWER, BOTH };
+    public enum HeadSetEventType { INFO, POOR_SIGNAL, CONNECTION_OK, DISCONNECTED, HEADSET_FAILED, VALIDATING, GOOD_SAMPLE, BAD_SAMPLE };
+    public enum DeviceType { HEAD_SET, EMULATE, REPLAY_LOG, PIPE };
+    public enum Terminal { LP, RP, COMMA, NUMBER, OPER, VAR, FUNC1, FUNC2, FUNC3 }
+}
