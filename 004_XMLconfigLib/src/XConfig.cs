@@ -44,6 +44,14 @@ namespace XMLconfigLib
             init();
         }
 
+        /// <summary>
+        /// Uses config.xml in the running program's folder.
+        /// </summary>
+        public XConfig(Dictionary<string, object> initValues)
+            : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.xml"), initValues)
+        {
+        }
+
         public static XConfig getConfig()
         {
             theConfig = new XConfig((Dictionary<string, object>)null);
