@@ -45,5 +45,22 @@ namespace Tests
             Assert.StartsWith("# LogEnds: ", lines[5]);
             Assert.EndsWith("obs 2", lines[5]);
         }
+
+        [Fact]
+        public void ArffLoggerIsFlushedOnDispose()
+        {
+            string[] lines = log(new ARFFlogger(Path.Combine(Path.GetTempPath(), "merge.txt"), "t"));
+            Assert.Contains("@attribute Meditation numeric", lines);
+            Assert.Equal("@data", lines[lines.Length - 3]);
+            Assert.Equal("2.0, 10, 20, 30, 40, 50, 60, 70, 80, 55, 66, \"C\"", lines[lines.Length - 2]);
+            Assert.Equal("2.0, 11, ?, ?, ?, ?, ?, ?, ?, ?, ?, \"C\"", lines[lines.Length - 1]);
+        }
+
+        [Fact]
+        public void BareFileNameStaysInTheCurrentFolder()
+        {
+            Assert.Equal("run.csv", Logger.makeFileName("run.Rdata.txt", CSVlogger.suffix));
+            Assert.Equal(Path.Combine("logs", "run.csv"), Logger.makeFileName(Path.Combine("logs", "run.txt"), CSVlogger.suffix));
+        }
     }
 }

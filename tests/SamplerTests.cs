@@ -71,6 +71,20 @@ namespace Tests
         }
 
         [Fact]
+        public void BaseReadsTheBaselineMeanOfItsVariable()
+        {
+            RDError error;
+            foreach (string formula in new[] { "base(a1)", "base(att)", "totPwr" })
+            {
+                Assert.True(sampler.evaluator.parse(formula, out error));
+                HeadSetEventArgs e = feed(1000 + 100 * seconds);
+                double expected = formula == "base(a1)" ? sampler.baselineData[2].mean :
+                    formula == "base(att)" ? sampler.baselineData[8].mean : e.data[Sample.totPwrIndx + 1];
+                Assert.Equal(expected, e.normedY, 9);
+            }
+        }
+
+        [Fact]
         public void PoorSignalMakesBadSamples()
         {
             var reading = new List<KeyValuePair<string, double>> {
@@ -95,6 +109,10 @@ namespace Tests
             Assert.Equal(1, grader.perfFailed);
             Assert.Equal(3, grader.bestInterval);
             Assert.Equal(Grader.Grade.FAIL, grader.lastGrade);
+            // low 0.3, fair 0.5, good 0.7, high 0.9
+            Assert.Equal(Grader.Grade.LOW, grader.assess(0.4, true));
+            Assert.Equal(Grader.Grade.FAIR, grader.assess(0.6, true));
+            Assert.Equal(Grader.Grade.GOOD, grader.assess(0.8, true));
             Assert.Equal(Grader.Grade.HIGH, grader.assess(0.95, true));
         }
 

@@ -370,10 +370,9 @@ namespace EEGlibrary
                             if ((string)node.child[0].result == variables[i])
                             {
                                 // The first variable name maps to slot 1 because slot 0 of every
-                                // sample holds the time, so "d" reads index 1 and "totPwr" reads
-                                // index 11; keeping both lists in the same order is what makes
-                                // this lookup correct.
-                                node.result = normData[i + 1];
+                                // sample holds the time, so "d" reads index 1; "totPwr" comes
+                                // after the derived value's slot in the sample.
+                                node.result = normData[variables[i] == "totPwr" ? Sample.totPwrIndx + 1 : i + 1];
                                 varMatched = true;
                                 break;
                             }

@@ -116,6 +116,8 @@ namespace EEGlibrary
                 return Grade.FAIL;
             }
             if (y < fair)
+                return Grade.LOW;
+            else if (y < good)
                 return Grade.FAIR;
             else if (y < high)
                 return Grade.GOOD;

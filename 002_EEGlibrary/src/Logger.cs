@@ -79,8 +79,7 @@ namespace EEGlibrary
                 fileName = noSuffix;
             } // while
             string fileDir = Path.GetDirectoryName(aFileName);
-            // A bare name gives an empty directory, so the result starts with a separator.
-            return fileDir + Path.DirectorySeparatorChar + fileName + suffix;
+            return Path.Combine(fileDir, fileName + suffix);
         } // makeFileName
 
         public void Dispose()
@@ -116,7 +115,6 @@ namespace EEGlibrary
                 lastSampleClass = "X";
             if (writeIt)
                 writeSample(buffer, lastSampleClass);
-            // For ARFFlogger this call throws, so disposing it ends in an ApplicationException.
             logEvent(Logger.logEndEvent);
         } // finishUp
 
@@ -322,7 +320,7 @@ namespace EEGlibrary
         } // getFileName
         public override int logEvent(string anEvent, string eventText)
         {
-            throw new ApplicationException("logEvent not implemented for ARFF");
+            return observation;
         } // comment
 
         protected override bool writeSample(double[] sample, string className)

@@ -125,11 +125,11 @@ namespace EEGlibrary {
                         }
                     }
                     // calculate the derived value if possible
-                    double[] means = new double[baselineData.Length];
+                    double[] means = new double[baselineData.Length + 1];
                     // The derived value is always computed against baseline means, even during the
-                    // performance phase.
+                    // performance phase; like normData, slot 0 stands for the time.
                     for (int i = 0; i < baselineData.Length; i++) {
-                        means[i] = baselineData[i].mean;
+                        means[i + 1] = baselineData[i].mean;
                     }
                     // Must run after the normalized bands are filled because the evaluator reads
                     // them.
