@@ -140,7 +140,7 @@ namespace EEGlibrary
         {
             this.deviceType = deviceType;
             this.headset = headset;
-            this.replaySpeed = Math.Max(replaySpeed, 1);
+            this.replaySpeed = replaySpeed;
             if (deviceType == DeviceType.REPLAY_LOG)
                 replay = new StreamReader(replayFile);
         }
@@ -174,17 +174,20 @@ namespace EEGlibrary
                 }
                 device.reader = new StreamReader(pipe);
             }
-            Timer running = timer;
-            if (device.tick() && running != null)
-                running.Start();
+            bool more = device.tick();
+            lock (this)
+                if (more && timer != null)
+                    timer.Start();
         }
 
         public void Dispose()
         {
-            Timer stopping = timer;
-            timer = null;
-            if (stopping != null)
-                stopping.Dispose();
+            lock (this)
+            {
+                if (timer != null)
+                    timer.Dispose();
+                timer = null;
+            }
             if (device != null)
                 device.close();
             else if (replay != null)

@@ -127,6 +127,7 @@ namespace RDparser
         void scan(string text, List<TermDef> terminals, string comment)
         {
             inputLength = text.Length;
+            List<Regex> wholes = terminals.Select(term => new Regex(@"\A(?:" + term.pattern + @")\z", term.pattern.Options)).ToList();
             int pos = 0;
             while (pos < text.Length)
             {
@@ -143,13 +144,12 @@ namespace RDparser
                 }
                 TermDef best = null;
                 int bestLength = 0;
-                foreach (TermDef term in terminals)
+                for (int t = 0; t < terminals.Count; t++)
                 {
-                    Regex whole = new Regex(@"\A(?:" + term.pattern + @")\z", term.pattern.Options);
                     for (int length = text.Length - pos; length > bestLength; length--)
-                        if (whole.IsMatch(text.Substring(pos, length)))
+                        if (wholes[t].IsMatch(text.Substring(pos, length)))
                         {
-                            best = term;
+                            best = terminals[t];
                             bestLength = length;
                             break;
                         }
