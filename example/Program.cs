@@ -17,7 +17,7 @@ namespace Example
     /// </summary>
     static class Program
     {
-        static readonly string[] bands = { "Delta", "Theta", "Alpha1", "Alpha2", "Beta1", "Beta2", "Gamma1", "Gamma2" };
+        static readonly string[] bands = Sample.variables.GetRange(0, 8).ToArray();
         const int baselineSamples = 10;
 
         static int usage()

@@ -37,7 +37,8 @@ namespace EEGlibrary
         int seconds = 0;
         Random random = new Random();
 
-        static readonly string[] bands = { "Delta", "Theta", "Alpha1", "Alpha2", "Beta1", "Beta2", "Gamma1", "Gamma2" };
+        // the eight band powers head Sample.variables
+        static readonly List<string> bands = Sample.variables.GetRange(0, 8);
 
         internal DeviceEmulator(DeviceType deviceType, int autoDisconnect, TextReader reader)
         {
