@@ -51,7 +51,7 @@ namespace Example
                     Console.WriteLine(formula + ": " + error);
                     return 1;
                 }
-                var headset = new Headset(deviceType, null, 20, evaluator, Sample.derivedIndx, replayFile, 10);
+                var headset = new Headset(deviceType, null, 20, evaluator, Sample.derivedIndx, replayFile);
                 Sampler sampler = Headset.lastSampler;
                 var logger = new CSVlogger(logName, "example " + formula);
                 var grader = new Grader(Sample.derivedIndx, 0, 1, 0.5, true, false, false, sampler);
@@ -71,7 +71,6 @@ namespace Example
                 var chorus = new Chorus(list, labels);
                 chorus.setFrequencies(new[] { 262, 294, 330, 349, 392, 440, 494, 523 });
                 chorus.setActive(Enumerable.Range(0, bands.Length).ToList());
-                chorus.turnOnMusic(true);
 
                 bool ended = false;
                 headset.onStatusUpdate += (sender, e) =>
@@ -106,7 +105,11 @@ namespace Example
                         }));
                     }
                 };
-                form.Shown += async (sender, e) => await headset.startupAsync();
+                form.Shown += async (sender, e) =>
+                {
+                    chorus.turnOnMusic(true);
+                    await headset.startupAsync();
+                };
                 Application.Run(form);
                 return 0;
             }
