@@ -24,6 +24,8 @@ namespace Tests
 
         public ChorusTests()
         {
+            // the play loop runs off the UI thread: a label touched there without Invoke throws
+            Control.CheckForIllegalCrossThreadCalls = true;
             var list = new ListBox();
             list.Items.AddRange(new object[] { "Delta", "Theta", "Alpha1", "Alpha2" });
             form.Controls.Add(list);
@@ -88,6 +90,27 @@ namespace Tests
             foreach (int active in new[] { 0, 1, 2 })
                 Assert.True(amplitude(samples, freqs[active]) > 0.05);
             Assert.True(amplitude(samples, freqs[3]) < 0.01);
+        }
+
+        [Fact]
+        public void MusicStartsAgainOnceTheLabelsHaveHandles()
+        {
+            var hidden = new Form();
+            var list = new ListBox();
+            list.Items.AddRange(new object[] { "Delta", "Theta" });
+            hidden.Controls.Add(list);
+            labels = new[] { new Label(), new Label { Top = 25 } };
+            hidden.Controls.AddRange(labels);
+            var later = new Chorus(list, labels);
+            later.setFrequencies(new[] { 600, 300 });
+            later.setActive(new List<int> { 0, 1 });
+            later.turnOnMusic(true);
+            pump(500);
+            hidden.Show();
+            later.turnOnMusic(true);
+            Assert.True(plays(0, 1));
+            later.turnOnMusic(false);
+            pump(1000);
         }
 
         [Fact]

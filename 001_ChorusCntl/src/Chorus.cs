@@ -89,7 +89,7 @@ namespace ChorusCntl
             int indx = refrain.note[i].asListedIndx;
             if (strength[indx].IsHandleCreated)
             {
-              // Label text is written through Invoke because this loop may run off the UI thread.
+              // Labels are written through Invoke because this loop may run off the UI thread.
               strength[indx].Invoke(new Action(() => {
                 strength[indx].Text = string.Format("{0:f2}, ", refrain.note[i].vol) +
                   string.Format("{0}, ", refrain.note[i].timeMS) +
@@ -98,7 +98,11 @@ namespace ChorusCntl
               backColor = strength[indx].BackColor;
             }
             else
+            {
+              tone.WaveOut.Stop();
+              signalsAreRunning = false;
               return;
+            }
           }
           if (tone.WaveOut.Volume == 0)
             tone.turnOnVoume();
@@ -111,7 +115,7 @@ namespace ChorusCntl
             if (note.timeMS > 0 && note.vol != 0)
             {
               int indx = note.asListedIndx;
-              strength[indx].BackColor = Color.Pink;
+              strength[indx].Invoke(new Action(() => strength[indx].BackColor = Color.Pink));
               tone.Amplitude = note.vol;
               tone.Frequency = note.freq;
               int timeMS;
@@ -121,7 +125,7 @@ namespace ChorusCntl
               else
                 timeMS = note.timeMS;
               await Task.Delay(timeMS);
-              strength[indx].BackColor = backColor;
+              strength[indx].Invoke(new Action(() => strength[indx].BackColor = backColor));
             }
           }
           tone.Amplitude = 0;
@@ -139,8 +143,6 @@ namespace ChorusCntl
     {
       activeVoices = active;
       activeVoices.Sort();
-      // Resetting sampleNum here means the next makeRefrain gives 1.
-      sampleNum = 0;
       makeRefrain();
     }
 
