@@ -30,7 +30,7 @@ namespace Tests
         }
 
         /// <summary>Starts a headset as a program does and gathers its events until it ends.</summary>
-        static List<HeadSetEventArgs> run(DeviceType type, string replayFile = "", int autoDisconnect = 0)
+        static List<HeadSetEventArgs> run(DeviceType type, string replayFile = "", int autoDisconnect = 0, string retryPort = null)
         {
             var events = new List<HeadSetEventArgs>();
             var ended = new ManualResetEventSlim();
@@ -44,6 +44,13 @@ namespace Tests
             };
             headset.startupAsync().Wait();
             Assert.True(ended.Wait(20000));
+            if (retryPort != null)
+            {   // the same headset scans again, on another port
+                ended.Reset();
+                XConfig.theConfig["portUsed"] = retryPort;
+                headset.startupAsync().Wait();
+                Assert.True(ended.Wait(20000));
+            }
             headset.Dispose();
             return events;
         }
@@ -64,8 +71,7 @@ namespace Tests
         {
             var got = samples(events);
             Assert.Equal(rows.Length, got.Count);
-            // a logged row carries the time of the sample that forced it out
-            Assert.Equal(new double[] { 2000, 3000, 3000 }, got.Select(e => e.data[0]));
+            Assert.Equal(new double[] { 1000, 2000, 3000 }, got.Select(e => e.data[0]));
             for (int r = 0; r < rows.Length; r++)
             {
                 for (int i = 1; i < 11; i++)
@@ -136,6 +142,7 @@ namespace Tests
                 for (int b = 1; b <= 8; b++)
                     payload.AddRange(new[] { (byte)((int)row[b] >> 16), (byte)((int)row[b] >> 8), (byte)row[b] });
                 bytes.AddRange(packet(payload.ToArray()));
+                bytes.AddRange(packet(0x16, 0x40));     // a blink, in a packet of its own: no sample
             }
             byte[] broken = packet(0x04, 99);
             broken[broken.Length - 1]++;
@@ -155,9 +162,12 @@ namespace Tests
             Assert.Equal(port, new XConfig(XConfig.theConfig.fileName, null)["portUsed"]);
 
             XConfig.theConfig["portUsed"] = Path.Combine(folder, "none", "port");
-            var failed = run(DeviceType.HARDWARE).Last();
-            Assert.Equal(HeadSetEventType.HEADSET_FAILED, failed.eventType);
+            events = run(DeviceType.HARDWARE, retryPort: port);
+            var failed = events.Single(e => e.eventType == HeadSetEventType.HEADSET_FAILED);
             Assert.Equal("failed while connecting", failed.msg);
+            // the failed scan is reported once: the scan after it reads the packets
+            Assert.Equal(rows.Length, samples(events).Count);
+            Assert.Equal(HeadSetEventType.DISCONNECTED, events.Last().eventType);
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using EEGlibrary;
 using Xunit;
 
@@ -10,12 +12,22 @@ namespace Tests
         static string[] log(Logger logger)
         {
             double nan = double.NaN;
-            using (logger)
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            // a decimal comma must not reach the files
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                logger.logEvent(Logger.logBaselineStartEvent);
-                logger.logSample(new double[] { 1000, 10, 20, 30, 40, 50, 60, 70, 80, nan, nan, 0.25, 360 }, "A");
-                logger.logSample(new double[] { 1500, nan, nan, nan, nan, nan, nan, nan, nan, 55, 66, nan, nan }, "B");
-                logger.logSample(new double[] { 2000, 11, nan, nan, nan, nan, nan, nan, nan, nan, nan, nan, nan }, "C");
+                using (logger)
+                {
+                    logger.logEvent(Logger.logBaselineStartEvent);
+                    logger.logSample(new double[] { 1000, 10, 20, 30, 40, 50, 60, 70, 80, nan, nan, 0.25, 360 }, "A");
+                    logger.logSample(new double[] { 1500, nan, nan, nan, nan, nan, nan, nan, nan, 55, 66, nan, nan }, "B");
+                    logger.logSample(new double[] { 2000, 11, nan, nan, nan, nan, nan, nan, nan, nan, nan, nan, nan }, "C");
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
             return File.ReadAllLines(logger.fileName);
         }
@@ -29,7 +41,7 @@ namespace Tests
             Assert.Equal(3, lines.Length);
             Assert.Equal(CSVlogger.cHeader(), lines[0]);
             Assert.StartsWith("obs, time, Delta, Theta, Alpha1", lines[0]);
-            Assert.Equal("1, 2.0, 10, 20, 30, 40, 50, 60, 70, 80, 55, 66, 0.25, 360,  C", lines[1]);
+            Assert.Equal("1, 1.5, 10, 20, 30, 40, 50, 60, 70, 80, 55, 66, 0.25, 360,  B", lines[1]);
             Assert.Equal("2, 2.0, 11, NA, NA, NA, NA, NA, NA, NA, NA, NA, NA, NA,  C", lines[2]);
         }
 
@@ -40,7 +52,7 @@ namespace Tests
             Assert.StartsWith("# title ", lines[0]);
             Assert.Equal(Rlogger.rVarHeader(), lines[1]);
             Assert.StartsWith("# StartBaseline: ", lines[2]);
-            Assert.Equal("1 2.0 10 20 30 40 50 60 70 80 55 66 0.25 360  C", lines[3]);
+            Assert.Equal("1 1.5 10 20 30 40 50 60 70 80 55 66 0.25 360  B", lines[3]);
             Assert.Equal("2 2.0 11 NA NA NA NA NA NA NA NA NA NA NA  C", lines[4]);
             Assert.StartsWith("# LogEnds: ", lines[5]);
             Assert.EndsWith("obs 2", lines[5]);
@@ -52,7 +64,7 @@ namespace Tests
             string[] lines = log(new ARFFlogger(Path.Combine(Path.GetTempPath(), "merge.txt"), "t"));
             Assert.Contains("@attribute Meditation numeric", lines);
             Assert.Equal("@data", lines[lines.Length - 3]);
-            Assert.Equal("2.0, 10, 20, 30, 40, 50, 60, 70, 80, 55, 66, \"C\"", lines[lines.Length - 2]);
+            Assert.Equal("1.5, 10, 20, 30, 40, 50, 60, 70, 80, 55, 66, \"B\"", lines[lines.Length - 2]);
             Assert.Equal("2.0, 11, ?, ?, ?, ?, ?, ?, ?, ?, ?, \"C\"", lines[lines.Length - 1]);
         }
 

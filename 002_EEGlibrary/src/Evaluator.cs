@@ -195,9 +195,8 @@ namespace EEGlibrary
             if (avgOver < 1)
                 avgOver = 1;
             avgOver = Math.Floor(avgOver);
-            // At most one old value is dropped per call, so when the window argument changes from
-            // 5 to 2 the list takes several samples to shrink.
-            if (avgList.Count > avgOver)
+            // The oldest values are dropped until the list fits the window, which may have shrunk.
+            while (avgList.Count > avgOver)
                 avgList.RemoveAt(0);
             if (avgOver > avgList.Count)
                 avgOver = avgList.Count;

@@ -136,7 +136,7 @@ namespace EEGlibrary
         /// </summary>
         private void calcAudio(double percent) {
             if (audio == null) return;
-            if (audioIsOff) {
+            if (audioIsOff || disconnected) {
                 audioOff();
                 return;
             }
@@ -298,6 +298,7 @@ namespace EEGlibrary
 
         public void setAudioFile(string fileName) {
             try {
+                if (audio != null) audio.Dispose();
                 // Audio starts silent until the first graded sample sets a volume.
                 audio = new Audio(new LoopStream(fileName));
                 audioOff();
@@ -313,6 +314,7 @@ namespace EEGlibrary
                 // Built as a sine generator, then switched to pink noise.
                 SignalMaker grp = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
                 grp.type = NAudio.Wave.SampleProviders.SignalGeneratorType.Pink;
+                if (audio != null) audio.Dispose();
                 audio = new Audio(grp);
                 audioOff();
             }
@@ -327,6 +329,7 @@ namespace EEGlibrary
                 SignalMaker grp = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
                 // Despite the name, the tone is produced by a sawtooth generator.
                 grp.type = NAudio.Wave.SampleProviders.SignalGeneratorType.SawTooth;
+                if (audio != null) audio.Dispose();
                 audio = new Audio(grp);
                 audioOff();
             }

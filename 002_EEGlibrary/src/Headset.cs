@@ -285,6 +285,7 @@ namespace EEGlibrary
             {
                 HeadSetEventArgs e = new HeadSetEventArgs(
                     "failed while connecting", HeadSetEventType.HEADSET_FAILED);
+                failedWhileConnecting = false;
                 onStatusUpdate.Invoke(this, e);
             }  
         }   // startupAsync

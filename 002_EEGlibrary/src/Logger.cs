@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -122,13 +123,9 @@ namespace EEGlibrary
         {       // accept a new and complete observation of all data
             if (writer == null)
                 return true;
-            // Each call overwrites the time, so a flushed observation carries the time of the
-            // sample that forced it out.
-            buffer[0] = sample[0]; // time is always defined
 
             if (String.IsNullOrWhiteSpace(className) || className == "")
                 className = "X";
-            lastSampleClass = className;
 
             // Samples arrive in parts, such as band power or attention, and are merged into one
             // row. When a slot that is already filled arrives again, the row so far is written and
@@ -137,18 +134,20 @@ namespace EEGlibrary
             {
                 if (Double.IsNaN(sample[i])) // skip 0 sample - not counted
                     continue;
-                // The row that is flushed is labelled with the new sample's class, not with the
-                // class of the samples it gathered.
+                // The row that is flushed keeps the time and class of the samples it gathered.
                 if (!Double.IsNaN(buffer[i]))
                 { // one of the sample fields to fill in was already filled in
                   //- meaning overwritting an undefined -> this is same as the 
                   // beginning of a new para
-                    if (!writeSample(buffer, className))
+                    if (!writeSample(buffer, lastSampleClass))
                         return false;
                     setMissing(buffer);
                 }
                 buffer[i] = sample[i];
             } // for
+            // A row takes the time and class of the latest sample merged into it.
+            buffer[0] = sample[0]; // time is always defined
+            lastSampleClass = className;
             return true;
         } // logSample
 
@@ -199,7 +198,7 @@ namespace EEGlibrary
             string line = observation.ToString() + ", ";
             // The time is kept in milliseconds and written as seconds to one decimal, so 1234 ms
             // gives "1.2".
-            line += ((double)sample[0] / 1000.0).ToString("f1") + ", "; // write time as seconds
+            line += ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", "; // write time as seconds
             for (int i = 1; i < sample.Length; i++)
             {
                 if (!Double.IsNaN(sample[i]))
@@ -209,7 +208,7 @@ namespace EEGlibrary
                     // gives "12" and 0.456 gives "0.46".
                     if (sample[i] != Math.Floor(sample[i]))
                         format = "f2";
-                    line += sample[i].ToString(format) + ", ";
+                    line += sample[i].ToString(format, CultureInfo.InvariantCulture) + ", ";
                 }
                 else line += "NA, ";
             }
@@ -268,7 +267,7 @@ namespace EEGlibrary
             // The observation number is written ahead of the time, but rVarHeader begins with
             // "time", so the header has one column fewer than the data rows.
             string line = observation.ToString() + " ";
-            line += ((double)sample[0] / 1000.0).ToString("f1") + " "; // write time as seconds
+            line += ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + " "; // write time as seconds
             for (int i = 1; i < sample.Length; i++)
             {
                 if (!Double.IsNaN(sample[i]))
@@ -276,7 +275,7 @@ namespace EEGlibrary
                     string format = "f0";
                     if (sample[i] != Math.Floor(sample[i]))
                         format = "f2";
-                    line += sample[i].ToString(format) + " ";
+                    line += sample[i].ToString(format, CultureInfo.InvariantCulture) + " ";
                 }
                 else line += "NA ";
             }
@@ -327,7 +326,7 @@ namespace EEGlibrary
         {
             // Unlike the CSV and R writers, this neither counts observations nor flushes, so rows
             // may stay in the buffer until Dispose.
-            string line = ((double)sample[0] / 1000.0).ToString("f1") + ", ";
+            string line = ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", ";
             // Only slots 1..derivedIndx are written, which matches the attribute lines in the
             // header; the derived value and totPwr are left out.
             for (int i = 1; i < Sample.derivedIndx + 1; i++)
@@ -336,7 +335,7 @@ namespace EEGlibrary
                 {
                     // ARFF values are always written as whole numbers, so any fractional part is
                     // rounded off.
-                    line += ((double)sample[i]).ToString("f0") + ", ";
+                    line += ((double)sample[i]).ToString("f0", CultureInfo.InvariantCulture) + ", ";
                 }
                 else line += "?, ";
             }

@@ -165,10 +165,10 @@ namespace EEGlibrary
                         retValue[10] = key_val.Value;
                         valueCnt++;
                         break;
+                    // Blink strength has no slot among the variables (slot 11 holds the derived
+                    // value), so like an unknown key it is passed over.
                     case "BlinkStrength":
-                        retValue[11] = key_val.Value;
-                        valueCnt++;
-                        break;
+                        continue;
                 } // switch
             } // foreach
             // Null means no data keys were seen; a sample with only a good PoorSignal or an
