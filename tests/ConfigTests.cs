@@ -20,7 +20,7 @@ namespace Tests
         public void FileValuesWinAndSavedValuesAreReadBack()
         {
             string file = tempFile();
-            File.WriteAllText(file, "<config><keyword><port>COM7</port></keyword></config>");
+            File.WriteAllText(file, "<config><keyword><!-- the headset --><port>COM7</port></keyword></config>");
             var init = new Dictionary<string, object> { { "port", "COM3" }, { "speed", 5 } };
             var config = new XConfig(file, init);
             Assert.False(config.newFile);

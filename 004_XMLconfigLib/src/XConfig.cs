@@ -69,9 +69,7 @@ namespace XMLconfigLib
         public string addInitValue(string key, object initVal)
         {           
             string val = initVal.ToString();
-            // This writes to the shared static instance's defaults. The read below then looks the
-            // key up on this instance.
-            theConfig.initValues[key] = val;
+            initValues[key] = val;
             return this[key];            
         }
         public void addInitValues(Dictionary<string, object> initVals)
@@ -80,7 +78,7 @@ namespace XMLconfigLib
 
             foreach (var val in  initVals)
             {
-                theConfig.initValues[val.Key] = val.Value.ToString();
+                initValues[val.Key] = val.Value.ToString();
             }            
         }
         public static List<string> asList(string input)
@@ -128,11 +126,13 @@ namespace XMLconfigLib
 
         public void Dispose()
         {
-            // Disposing persists the current values before the static instance is cleared.
+            // Disposing persists the current values; the static instance is cleared only when it
+            // is this one.
             if (theConfig != null)
                 save();
 
-            theConfig = null;            // just to make sure..
+            if (theConfig == this)
+                theConfig = null;            // just to make sure..
         }
         /// <summary>
         /// Returns a value as string.
@@ -160,7 +160,7 @@ namespace XMLconfigLib
                 // Each child element of a keyword element becomes one entry: the element name is
                 // the key and its text is the value. A repeated name overwrites the earlier one,
                 // so the last one in the file wins.
-                foreach (XElement el in doc.Root.Elements("keyword").Nodes())
+                foreach (XElement el in doc.Root.Elements("keyword").Elements())
                 {                    
                     string key = el.Name.ToString();
                     string val = el.Value.ToString();
