@@ -148,7 +148,7 @@ namespace NAudioLib
             if (volume > AudioVolume.HIGH)
                 setVolume(0.0);
             else
-                setVolume((double)getVolume((int)volume / (double)AudioVolume.HIGH));
+                setVolume(getVolume((int)volume / (double)AudioVolume.HIGH));
         }
 
         public void setFrequency(int frequency)

@@ -23,10 +23,10 @@ namespace ChorusCntl
 			double[] vol = new double[eqs.Length];
 			double totalVoices;
 			double maxVol,volAdjustFactor;
-			for (int i = 0; (i < note.Length); i++)
+			for (int i = 0; i < note.Length; i++)
 			{
 				// Volume grows exponentially: strength 1.5 with eq 2 gives 2^3 = 8.
-				vol[i] = Math.Pow(2, (note[i].sigStrength * eqs[i]));
+				vol[i] = Math.Pow(2, note[i].sigStrength * eqs[i]);
 			}
 			totalVoices = 0.75;
 			maxVol = vol.Max();
@@ -36,7 +36,7 @@ namespace ChorusCntl
 				// Scales so the loudest note gets 0.75; e.g. max 8 makes factor 0.09375.
 				volAdjustFactor = totalVoices / maxVol;
 			}
-			for (int i = 0; (i < note.Length); i++)
+			for (int i = 0; i < note.Length; i++)
 			{
 				note[i].vol = volAdjustFactor * vol[i];
 			}
@@ -52,7 +52,7 @@ namespace ChorusCntl
                 double maxVal = chorus.sigStrength.Max();
 
                 int noteDur = 0;
-				for (int j = 0; (j < note.Length); j++)
+				for (int j = 0; j < note.Length; j++)
 				{
 					double stren = chorus.sigStrength[j];
 					// Inactive voices keep a zero-length note but still occupy their slot.
@@ -70,15 +70,15 @@ namespace ChorusCntl
 						const double timeMSmax = 900;
 						double span = 1;
 						// Equal strengths would divide by zero, so span falls back to 1.
-						if ((maxVal != minVal))
+						if (maxVal != minVal)
 						{
 							span = maxVal - minVal;
 						}
-						double m = ((timeMSmax - timeMSmin) / span);
+						double m = (timeMSmax - timeMSmin) / span;
 						// Line maps minVal to 300 ms and maxVal to 900 ms; strength midway gives
 						// 600.
-						double b = (timeMSmax - (m * maxVal));
-						noteDur = (Int32)(((m * stren) + b));
+						double b = timeMSmax - m * maxVal;
+						noteDur = (int)(m * stren + b);
 					}
 
 					note[j] = new Note(stren, chorus.freqs[j], noteDur, j);
@@ -106,7 +106,7 @@ namespace ChorusCntl
 
 				obj.note = new Note[note.Length];
 				obj.noteOrder = noteOrder;
-				for (int i=0;(i < note.Length);i++)
+				for (int i = 0; i < note.Length; i++)
 				{
 					obj.note[i] = new Note(note[i].sigStrength, note[i].freq, note[i].timeMS,note[i].asListedIndx);
 					obj.note[i].vol = note[i].vol;

@@ -144,7 +144,7 @@ namespace EEGlibrary
                 percent = 1 - percent;
             }
             float newVol = Audio.getVolume(percent);
-            if (audio != null) audio.setVolume((double)newVol);
+            if (audio != null) audio.setVolume(newVol);
             int newFreq = Audio.getFrequency(percent);
             if (audio != null) audio.setFrequency(newFreq);
 

@@ -97,7 +97,6 @@ namespace EEGlibrary
         {
             if (onStatusUpdate != null)
             {
-                Sampler sampler = (Sampler)sender;
                 HeadSetEventArgs e = new HeadSetEventArgs(msg, eType);
                 e.normedY = yVal;
                 // The arrays are copied so that handlers keep a snapshot while the sampler goes on
@@ -116,8 +115,7 @@ namespace EEGlibrary
             DataDictEventArgs d = (DataDictEventArgs)e;
             foreach (Dictionary<string, double> dict in d.dicts)
             {
-                List<KeyValuePair<string, double>> kvList =
-                    (List<KeyValuePair<string, double>>)new List<KeyValuePair<string, double>>(dict);
+                List<KeyValuePair<string, double>> kvList = new List<KeyValuePair<string, double>>(dict);
                 // Every dictionary in the batch becomes its own Sample, and the Samples go to the
                 // shared static lastSampler in arrival order.
                 Sample aSample = new Sample(kvList, lastSampler);
@@ -128,7 +126,6 @@ namespace EEGlibrary
         void dataReceived(object sender, EventArgs e)
         {
             DataEventArgs d = (DataEventArgs)e;
-            byte[] dta = d.DataRowArray;
             // A new parser is created for each received row, so no parse state carries over
             // between rows.
             TGParser p = new TGParser();
@@ -136,7 +133,6 @@ namespace EEGlibrary
             int ln = p.ParsedData.Length;
             for (int i=0; i < ln;i++)
             {
-                bool x = p.ParsedData[i].ContainsKey("MSG_MODEL_IDENTIFIED");
                 Sample aSample = new Sample(new List<KeyValuePair<string, double>>(p.ParsedData[i]), lastSampler);
                 lastSampler.newSample(aSample);
             }

@@ -167,9 +167,7 @@ namespace EEGlibrary
 
         public CSVlogger(string fileName, string title) : base(fileName, title)
         {
-            string cListHeader = cHeader();
-
-            writer.WriteLine(cListHeader);
+            writer.WriteLine(cHeader());
         } // constructor
 
         public static string cHeader()
@@ -198,7 +196,7 @@ namespace EEGlibrary
             string line = observation.ToString() + ", ";
             // The time is kept in milliseconds and written as seconds to one decimal, so 1234 ms
             // gives "1.2".
-            line += ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", "; // write time as seconds
+            line += (sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", "; // write time as seconds
             for (int i = 1; i < sample.Length; i++)
             {
                 if (!Double.IsNaN(sample[i]))
@@ -234,8 +232,7 @@ namespace EEGlibrary
         public Rlogger(string fileName, string title) : base(fileName, title)
         {
             writer.WriteLine("# " + title + " " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString());
-            string header = rVarHeader();
-            writer.WriteLine(header);
+            writer.WriteLine(rVarHeader());
         } // constructor
 
         public static string rVarHeader()
@@ -267,7 +264,7 @@ namespace EEGlibrary
             // The observation number is written ahead of the time, but rVarHeader begins with
             // "time", so the header has one column fewer than the data rows.
             string line = observation.ToString() + " ";
-            line += ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + " "; // write time as seconds
+            line += (sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + " "; // write time as seconds
             for (int i = 1; i < sample.Length; i++)
             {
                 if (!Double.IsNaN(sample[i]))
@@ -326,7 +323,7 @@ namespace EEGlibrary
         {
             // Unlike the CSV and R writers, this neither counts observations nor flushes, so rows
             // may stay in the buffer until Dispose.
-            string line = ((double)sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", ";
+            string line = (sample[0] / 1000.0).ToString("f1", CultureInfo.InvariantCulture) + ", ";
             // Only slots 1..derivedIndx are written, which matches the attribute lines in the
             // header; the derived value and totPwr are left out.
             for (int i = 1; i < Sample.derivedIndx + 1; i++)
@@ -335,7 +332,7 @@ namespace EEGlibrary
                 {
                     // ARFF values are always written as whole numbers, so any fractional part is
                     // rounded off.
-                    line += ((double)sample[i]).ToString("f0", CultureInfo.InvariantCulture) + ", ";
+                    line += sample[i].ToString("f0", CultureInfo.InvariantCulture) + ", ";
                 }
                 else line += "?, ";
             }

@@ -99,7 +99,7 @@ namespace EEGlibrary
                 switch (key)
                 {
                     case "TimeSecs":
-                        retValue[0] = (double)key_val.Value * 1000.0;
+                        retValue[0] = key_val.Value * 1000.0;
                         break;
                     // A value of 10 or less means good contact and is otherwise ignored. Any
                     // higher value discards all the data in this sample and returns a row with no

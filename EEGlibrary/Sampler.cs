@@ -213,7 +213,7 @@ namespace EEGlibrary {
             // normalize poor signal -- percent bad, as opposed to good
             if (!double.IsNaN(sample[11])) {
                 // Poor signal arrives as 0..255 and becomes a 0..1 fraction.
-                ret[11] = (sample[11]) / 255.0;
+                ret[11] = sample[11] / 255.0;
             }
             else {
                 ret[11] = double.NaN;
@@ -221,7 +221,7 @@ namespace EEGlibrary {
 
             // derived
             ret[Sample.derivedIndx + 1] = double.NaN; // assume evaluaton returns missing value, will be filled in later
-            ret[Sample.totPwrIndx + 1] = double.NaN; ;
+            ret[Sample.totPwrIndx + 1] = double.NaN;
             return ret;
         }
 

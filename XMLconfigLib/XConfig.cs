@@ -54,7 +54,7 @@ namespace XMLconfigLib
 
         public static XConfig getConfig()
         {
-            theConfig = new XConfig((Dictionary<string, object>)null);
+            theConfig = new XConfig(null);
             return theConfig;
         }
 
@@ -119,7 +119,7 @@ namespace XMLconfigLib
             {
                 // A null assignment is stored as an empty string. The key then exists in
                 // keywordConfig and hides any init value for it from then on.
-                keywordConfig[key] = value == null ? "" : value.ToString();
+                keywordConfig[key] = value == null ? "" : value;
                 save();
             }
         }
@@ -163,7 +163,7 @@ namespace XMLconfigLib
                 foreach (XElement el in doc.Root.Elements("keyword").Elements())
                 {                    
                     string key = el.Name.ToString();
-                    string val = el.Value.ToString();
+                    string val = el.Value;
 
                     if (keywordConfig.ContainsKey(key))                    
                         keywordConfig[key] = val;                    
