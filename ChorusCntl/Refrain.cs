@@ -21,20 +21,20 @@ namespace ChorusCntl
 		void calcVols()
 		{
 			double[] vol = new double[eqs.Length];
-			double totalVoices;
+			double loudestVol;
 			double maxVol,volAdjustFactor;
 			for (int i = 0; i < note.Length; i++)
 			{
 				// Volume grows exponentially: strength 1.5 with eq 2 gives 2^3 = 8.
 				vol[i] = Math.Pow(2, note[i].sigStrength * eqs[i]);
 			}
-			totalVoices = 0.75;
+			loudestVol = 0.75;
 			maxVol = vol.Max();
 			volAdjustFactor = 1;
 			if (maxVol > 0)
 			{
 				// Scales so the loudest note gets 0.75; e.g. max 8 makes factor 0.09375.
-				volAdjustFactor = totalVoices / maxVol;
+				volAdjustFactor = loudestVol / maxVol;
 			}
 			for (int i = 0; i < note.Length; i++)
 			{

@@ -53,32 +53,32 @@ namespace EEGlibrary
 
         public Evaluator()
         {
-            string aname = "";
+            string pattern = "";
             // This builds one alternation such as "d|t|a1|...", which becomes the VAR terminal's
             // pattern.
             for(int i = 0; i< variables.Count; i++)
             {
-                aname += variables[i];
+                pattern += variables[i];
                 if (i < variables.Count - 1)
                 {
-                    aname += "|";
+                    pattern += "|";
                 }
             } // for
             terminals.Add(
-                   new TermDef("VAR", (int)SymbolType.VAR,new Regex(aname))
+                   new TermDef("VAR", (int)SymbolType.VAR,new Regex(pattern))
                     );
-            aname = "";
+            pattern = "";
             // The operators are joined with "|" into a single OPER pattern; every entry is already
             // escaped so that characters such as "+" and "*" match literally.
             for (int i = 0; i < operations.Count; i++)
             {
-                aname += operations[i];
+                pattern += operations[i];
                 if (i < operations.Count - 1)
                 {
-                    aname += "|";
+                    pattern += "|";
                 }
             }
-            terminals.Add(new TermDef("OPER", (int)SymbolType.OPER,new Regex(aname)));
+            terminals.Add(new TermDef("OPER", (int)SymbolType.OPER,new Regex(pattern)));
 
             reset();
 
@@ -151,7 +151,7 @@ namespace EEGlibrary
                 case "=":
                     if (isZero(v1 - v2)) return 1;
                     return 0;
-            } // witch
+            } // switch
             throw new ApplicationException("bad parse -- no oper " + oper + ": " + userFormula);
         }
 
@@ -258,7 +258,7 @@ namespace EEGlibrary
                 case "if":
                     if (isTrue(v1)) return v2;
                     return v3;
-            } // witch
+            } // switch
             throw new ApplicationException("bad parse -- no funct " + functor + ": " + userFormula);
         }
 

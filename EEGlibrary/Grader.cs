@@ -312,10 +312,10 @@ namespace EEGlibrary
         public void setAudioPink() {
             try {
                 // Built as a sine generator, then switched to pink noise.
-                SignalMaker grp = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
-                grp.type = NAudio.Wave.SampleProviders.SignalGeneratorType.Pink;
+                SignalMaker signal = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
+                signal.type = NAudio.Wave.SampleProviders.SignalGeneratorType.Pink;
                 if (audio != null) audio.Dispose();
-                audio = new Audio(grp);
+                audio = new Audio(signal);
                 audioOff();
             }
             catch (Exception e) {
@@ -326,11 +326,11 @@ namespace EEGlibrary
 
         public void setAudioTone() {
             try {
-                SignalMaker grp = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
+                SignalMaker signal = new SignalMaker(NAudio.Wave.SampleProviders.SignalGeneratorType.Sin, 440, 0.5f);
                 // Despite the name, the tone is produced by a sawtooth generator.
-                grp.type = NAudio.Wave.SampleProviders.SignalGeneratorType.SawTooth;
+                signal.type = NAudio.Wave.SampleProviders.SignalGeneratorType.SawTooth;
                 if (audio != null) audio.Dispose();
-                audio = new Audio(grp);
+                audio = new Audio(signal);
                 audioOff();
             }
             catch (Exception e) {

@@ -108,7 +108,7 @@ namespace EEGlibrary
  
                 onStatusUpdate.Invoke(sender, e);
             }
-        } // raiseValueEvent
+        } // broadCast
 
         void dataReceivedEmulate(object sender, EventArgs e)
         {

@@ -188,7 +188,7 @@ namespace EEGlibrary
         public override int logEvent(string anEvent, string logText = "")
         {
             return observation;
-        } // Comment
+        } // logEvent
 
         protected override bool writeSample(double[] sample, string className)
         {
@@ -256,7 +256,7 @@ namespace EEGlibrary
                 ": obs " + observation.ToString();
             writer.WriteLine(line);
             return observation;
-        } // comment
+        } // logEvent
 
         protected override bool writeSample(double[] sample, string className)
         {
@@ -317,7 +317,7 @@ namespace EEGlibrary
         public override int logEvent(string anEvent, string eventText)
         {
             return observation;
-        } // comment
+        } // logEvent
 
         protected override bool writeSample(double[] sample, string className)
         {

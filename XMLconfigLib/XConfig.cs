@@ -236,9 +236,9 @@ namespace XMLconfigLib
             {
                 // StreamWriter replaces the whole file. Every save writes all current keys, not
                 // just the changed one.
-                using (var Writer = new StreamWriter(fileName))
+                using (var writer = new StreamWriter(fileName))
                 {
-                    doc.Save(Writer);
+                    doc.Save(writer);
                 }
             }
             catch (Exception)
